@@ -1,0 +1,12 @@
+using Telvovio.App.Core;
+using Telvovio.General;
+
+namespace Telvovio.Aib.Server
+{
+    public sealed class AibEventSink: IGAppApplicationEventSink
+    {
+        void IGAppApplicationEventSink.CreateEvent(GAppApplicationEvent appEvent)
+        {
+        }
+    }
+}

@@ -51,10 +51,10 @@ namespace Telvovio.Aib.Server {
 
 				InvokeMethodInput2 convertedModelInput = ReadAibRequest(adapter, request, applicationHolder);
 
-				this.LogScopeContexts.Push(NLog.ScopeContext.PushProperties(
+				this.LogScopeContexts.Push(NLog.ScopeContext.PushProperties(new[] {
 					new KeyValuePair<string, object>("app_name", applicationHolder.ApplicationName),
 					new KeyValuePair<string, object>("protocol", convertedModelInput.Protocol)
-				));
+				}));
 
 				// USE METHOD INVOKER
 				IMethodInvoker methodInvoker = GetMethodInvoker(applicationHolder, convertedModelInput, AibContext);
@@ -64,7 +64,7 @@ namespace Telvovio.Aib.Server {
 					BinaryRequest = convertedModelInput.BinaryRequest,
 					LogRequest = applicationHolder.ApplicationConfig.LogRequests,
 					LogResponse = applicationHolder.ApplicationConfig.LogResponses,
-					Protocol = Protocol
+					Protocol = convertedModelInput.Protocol
 				});
 
 				string[] outputStreams = GetOutputStreams(methodInvoker);

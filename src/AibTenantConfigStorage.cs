@@ -68,10 +68,28 @@ namespace Telvovio.Aib.Server
             }
         }
 
+        public static LoadConfig.Response Load(LoadConfig.Request request)
+        {
+            string config = File.ReadAllText(TenantConfigPath(request.Tenant));
+            return new LoadConfig.Response { Config = config, Version = JsonConvert.DeserializeObject<AibJsonConfig>(config).Version };
+        }
+
         public static int Save(SaveConfig.Request request)
         {
+            AibJsonConfig config = JsonConvert.DeserializeObject<AibJsonConfig>(request.Config);
+            lock(StorageLock)
+            {
+                string path = TenantConfigPath(request.Tenant);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, request.Config);
+            }
             GCache.InvalidateRegion(MemoryCache.Default, "AIB.Cache.Config.", StorageLock);
-            return 0;
+            return config.Version;
+        }
+
+        private static string TenantConfigPath(string tenant)
+        {
+            return Path.Combine(Config.TenantDir, tenant ?? string.Empty, "tenant.json");
         }
 
         private static IEnumerable<string> FindExistingTenantConfigs(IGTenant tenant)

@@ -5,8 +5,6 @@ using Telvovio.App.Core;
 using Telvovio.Diagnostics;
 using Telvovio.General;
 using Telvovio.General.ApplicationInterface;
-using static Telvovio.General.ApplicationInterface.AibWebMethods;
-using Telvovio.DI;
 
 namespace Telvovio.Aib.Server {
 	/// <summary>

@@ -1,6 +1,5 @@
 using Telvovio.General;
 using Telvovio.General.ApplicationInterface;
-using Telvovio.DI;
 
 namespace Telvovio.Aib.Server {
 	/// <summary>

@@ -46,8 +46,8 @@ namespace Telvovio.Aib.Server
 
         string[] IGLicenseProvider.GetCertificatePaths()
         {
-            // FindPdfCertificates yields nothing for a null tenant, so this always returns an
-            // empty array.
+            // For a null tenant FindPdfCertificates searches the tenant root alone, so this returns
+            // the root's certificate, if there is one.
             return FindPdfCertificates(null).ToArray();
         }
 
@@ -129,9 +129,10 @@ namespace Telvovio.Aib.Server
         private  IEnumerable<string> FindPdfCertificates(IGTenant tenant)
         {
             if (tenant == null)
-                return Enumerable.Empty<string>();
+                return new[] { FindSinglePdfCertificate(AibConfig.TenantDir) }.Where(p => p != null);
 
-            // The tenant's own folder is searched first, then the tenant root. Each path
+            // A null tenant searches the tenant root alone. Otherwise the tenant's own folder is
+            // searched first, then the tenant root. Each path
             // contributes at most one file, and missing folders are skipped. With an empty
             // ResolvedTenant, Path.Combine returns the root itself, so the root appears in both
             // entries.

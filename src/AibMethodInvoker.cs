@@ -89,6 +89,8 @@ namespace Telvovio.Aib.Server
 
             (ps[0]).Wrap().Streams = InputStreams;
 
+            CopyCredentials(request);
+
             return ps;
         }
 

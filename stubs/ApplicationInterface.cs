@@ -157,8 +157,8 @@ namespace Telvovio.General.ApplicationInterface
 
         public string Path { get; }
         public string ShortName { get; }
-        public bool Shared { get; }
-        public bool DeleteOnDispose { get; }
+        private readonly bool Shared;
+        internal readonly bool DeleteOnDispose;
 
         public Stream OpenRead() => Content != null
             ? new MemoryStream(Content, false)
@@ -179,25 +179,20 @@ namespace Telvovio.General.ApplicationInterface
     {
         private readonly List<GTransportStream> Streams;
 
-        private GTransportStreams(string transportTag, string instanceId, IEnumerable<GTransportStream> streams)
+        private GTransportStreams(IEnumerable<GTransportStream> streams)
         {
-            TransportTag = transportTag;
-            InstanceId = instanceId;
             Streams = streams.ToList();
         }
-
-        public string TransportTag { get; }
-        public string InstanceId { get; }
 
         public GTransportStream this[string shortName] => Streams.FirstOrDefault(s => s.ShortName == shortName);
 
         public string[] Paths => Streams.Where(s => s.Path != null).Select(s => s.Path).ToArray();
 
         public static GTransportStreams Create(string transportTag, string instanceId, IEnumerable<GTransportStream> streams) =>
-            new GTransportStreams(transportTag, instanceId, streams);
+            new GTransportStreams(streams);
 
         public static GTransportStreams Create(string[] paths, bool shared) =>
-            new GTransportStreams(null, null, (paths ?? Array.Empty<string>()).Select(path => new GTransportStream(path, System.IO.Path.GetFileName(path), shared, false)));
+            new GTransportStreams((paths ?? Array.Empty<string>()).Select(path => new GTransportStream(path, System.IO.Path.GetFileName(path), shared, false)));
 
         public IEnumerator<GTransportStream> GetEnumerator() => Streams.GetEnumerator();
 

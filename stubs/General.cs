@@ -54,6 +54,7 @@ namespace Telvovio.General
 
         public static IGLogger LICENSE => LogManager.LogFactory.GetLogger<GLogger>(nameof(LICENSE));
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static string CallerClassName(int skipFrames)
         {
             Type type = new StackFrame(skipFrames).GetMethod()?.DeclaringType;
@@ -406,12 +407,7 @@ namespace Telvovio.General
     {
         public GException(int code, int resourceCode, params object[] args) : base(FormatMessage(code, resourceCode, args))
         {
-            Code = code;
-            ResourceCode = resourceCode;
         }
-
-        public int Code { get; }
-        public int ResourceCode { get; }
 
         private static string FormatMessage(int code, int resourceCode, object[] args)
         {

@@ -118,7 +118,7 @@ namespace Telvovio.General.ApplicationServer
                 Type[] types;
                 try
                 {
-                    types = Assembly.Load(AssemblyName.GetAssemblyName(file)).GetTypes();
+                    types = Assembly.LoadFrom(file).GetTypes();
                 }
                 catch (Exception e) when (e is BadImageFormatException || e is FileLoadException || e is ReflectionTypeLoadException)
                 {

@@ -24,7 +24,9 @@ namespace Telvovio.Aib.Server {
 		}
 
 		private bool IsPartialMatch(string wlUrl, string url) {
-			return url.StartsWith(wlUrl) && url.Length > 8;
+			return url.StartsWith(wlUrl) && url.Length > 8
+				&& Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && Uri.TryCreate(wlUrl, UriKind.Absolute, out Uri wlUri)
+				&& uri.Authority == wlUri.Authority;
 		}
 
 		private IEnumerable<string> FileWhitelist() {

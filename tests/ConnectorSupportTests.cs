@@ -108,12 +108,14 @@ namespace Telvovio.Aib.Server.Tests
             Assert.True(GComponentCatalog.Mediate<IGWhitelistProvider>().IsAllowed("https://any.example/"));
 
             string whitelist = Path.GetTempFileName();
-            File.WriteAllLines(whitelist, new[] { "#https://comment.example/", "", "https://partner.example/" });
+            File.WriteAllLines(whitelist, new[] { "#https://comment.example/", "", "https://partner.example/", "https://host.example" });
             Backend.Start(("Mode", "WhiteListForbidden"), ("WhiteList", whitelist));
             IGWhitelistProvider provider = GComponentCatalog.Mediate<IGWhitelistProvider>();
 
             Assert.True(provider.IsAllowed("https://partner.example/app"));
             Assert.False(provider.IsAllowed("https://other.example/app"));
+            Assert.True(provider.IsAllowed("https://host.example/app"));
+            Assert.False(provider.IsAllowed("https://host.example.other.example/app"));
             Assert.False(provider.IsAllowed("#https://comment.example/app"));
             File.Delete(whitelist);
             Assert.Throws<Exception>(() => provider.IsAllowed("https://partner.example/app"));

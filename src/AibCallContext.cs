@@ -159,7 +159,7 @@ namespace Telvovio.Aib.Server
 		void IAibCallContext.EndRequest()
 		{
 			Ellapsed.Stop();
-			Logger.Info("EndRequest request_nr={requestNr}+request_id={requestID}, {secs}sec(s), tenant:{tenant}", RequestNr, RequestID, Ellapsed.Elapsed.Seconds, Tenant);
+			Logger.Info("EndRequest request_nr={requestNr}+request_id={requestID}, {secs}sec(s), tenant:{tenant}", RequestNr, RequestID, Ellapsed.Elapsed.TotalSeconds, Tenant);
 
 			if (Failed)
 			{
@@ -167,7 +167,7 @@ namespace Telvovio.Aib.Server
 				// jestli je toto volání z connectoru(zabráníme duplikaci)
 				if (!NewConnector)
 				{
-					TRACES.Error(Ellapsed.Elapsed.Seconds.ToString());
+					TRACES.Error(Ellapsed.Elapsed.TotalSeconds.ToString());
 				}
 			}
 			else
@@ -176,7 +176,7 @@ namespace Telvovio.Aib.Server
 				// jestli je toto volání z connectoru(zabráníme duplikaci)
 				if (!NewConnector)
 				{
-					TRACES.Info(Ellapsed.Elapsed.Seconds.ToString());
+					TRACES.Info(Ellapsed.Elapsed.TotalSeconds.ToString());
 				}
 			}
 

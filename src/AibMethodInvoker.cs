@@ -49,7 +49,7 @@ namespace Telvovio.Aib.Server
                 return null;
             }
 
-            return RequestID;
+            return response.exc.Message;
         }
 
         protected override GAppServerTransportRequestBase DeserializeRequest(InvokeMethodInput input)

@@ -23,21 +23,20 @@ public static class GAibTenantResolver
 
     public static IGTenant ResolveTenant(string tenantHeader)
     {
+        if (string.IsNullOrEmpty(tenantHeader))
+        {
+            Logger.Warn("🔌 Tenant header is empty - using default tenant: [{DefaultTenant}]. Please create folder", AibConfig.DefaultTenant);
+            tenantHeader = AibConfig.DefaultTenant;
+        }
+        var requestTenant = new AibTenant(tenantHeader);
+        var directoryTenant = ResolveTenantDirectory(requestTenant);
+        if (directoryTenant != null)
+        {
+            requestTenant.ResolvedTenant = directoryTenant.ResolvedTenant; // assign actual directory name
+        }
+        return requestTenant;
+    }
 
-    
-    if (string.IsNullOrEmpty(tenantHeader))
-    {
-        Logger.Warn("🔌 Tenant header is empty - using default tenant: [{DefaultTenant}]. Please create folder", AibConfig.DefaultTenant);
-        tenantHeader = AibConfig.DefaultTenant;
-    }   
-    var requestTenant = new AibTenant(tenantHeader);
-    var directoryTenant = ResolveTenantDirectory(requestTenant);
-    if (directoryTenant != null)
-    {
-        requestTenant.ResolvedTenant = directoryTenant.ResolvedTenant; // assign actual directory name
-    }  
-    return requestTenant;
-    } 
     private static AibTenant ResolveTenantDirectory(IGTenant tenant)
     {
         var bestMatch = AibTenantConfigStorage
@@ -50,17 +49,18 @@ public static class GAibTenantResolver
                 // matches. Among equal scores, the first folder in LoadTenantDirs order wins,
                 // because OrderByDescending keeps the input order for ties.
                 if (t.Lic == tenant.Lic && t.PT == tenant.PT && t.Ico == tenant.Ico)
-		    return new { Score = 2, TenantInfo = t };
+                    return new { Score = 2, TenantInfo = t };
                 else if (t.Lic == tenant.Lic && t.PT == tenant.PT)
-		    return new { Score = 1, TenantInfo = t };
+                    return new { Score = 1, TenantInfo = t };
                 else
-		    return new { Score = 0, TenantInfo = t };
+                    return new { Score = 0, TenantInfo = t };
             })
             .Where(t => t.Score > 0)
-	        .OrderByDescending(t => t.Score)
-        .FirstOrDefault();
-    return bestMatch?.TenantInfo;
-}
+            .OrderByDescending(t => t.Score)
+            .FirstOrDefault();
+        return bestMatch?.TenantInfo;
+    }
+
     private sealed class AibTenant : IGTenant
     {
         public string Lic { get; }

@@ -27,7 +27,7 @@ namespace Telvovio.Aib.Server
 			public string[] Lines;
 			public string Directory;
 			public bool Exists => Lines.Length != 0;
-			public static readonly LogLines NotNound = new LogLines { Lines = Array.Empty<string>() };
+			public static readonly LogLines NotFound = new LogLines { Lines = Array.Empty<string>() };
 		}
 
 		private static readonly Regex ObjectRE = new Regex(@"(.{8}).(Request|Response)-(.{36})-(.{20}).json", RegexOptions.Compiled);
@@ -52,7 +52,7 @@ namespace Telvovio.Aib.Server
 					return new LogLines { Directory = dir, Lines = lines };
 				})
 				.Where(r => r.Exists)
-				.DefaultIfEmpty(LogLines.NotNound)
+				.DefaultIfEmpty(LogLines.NotFound)
 				.FirstOrDefault();
 		}
 

@@ -14,7 +14,7 @@ namespace Telvovio.Aib.Server
         {
             IGAibProtocolRequest resolverRequest = ProtocolRequest.Parse(request as GAibTransportRequest);
 
-            var tmp = GetCompatibilityResolvers(catalog)
+            var match = GetCompatibilityResolvers(catalog)
                 .Select(resolver =>
                 {
                     try
@@ -29,13 +29,13 @@ namespace Telvovio.Aib.Server
                 })
                 .FirstOrDefault(r => r.Result != null);
 
-            if(tmp == null)
+            if(match == null)
             {
                 LOG.Error($"Cannot find any resolver module for: [{request.type}::{request.name}]");
                 throw new Exception($"Cannot find any resolver module for: [{request.type}::{request.name}]");
             }
 
-            return tmp.Result.ResolvedType;
+            return match.Result.ResolvedType;
         }
 
         public static IEnumerable<IGAibCompatibilityResolver> GetCompatibilityResolvers(IAibDispatchCatalog catalog)

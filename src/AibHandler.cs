@@ -111,8 +111,7 @@ namespace Telvovio.Aib.Server {
 
 		private static string[] GetOutputStreams(IMethodInvoker methodInvoker) {
 			if (methodInvoker is IMethodInvoker2 methodInvoker2) {
-				var outputStreams = methodInvoker2.ExecuteExtension("AfterInvoke", null) as string[];
-				return outputStreams;
+				return methodInvoker2.ExecuteExtension("AfterInvoke", null) as string[];
 			} else {
 				return Array.Empty<string>();
 			}
@@ -120,11 +119,10 @@ namespace Telvovio.Aib.Server {
 
 		private IMethodInvoker GetMethodInvoker(GApplicationHolder applicationHolder, InvokeMethodInput2 methodInput, IGHandlerRequest request) {
 			if (applicationHolder.Application is IApplication2 application2) {
-				var methodInvoker = application2.GetMethodInvoker2(
+				return application2.GetMethodInvoker2(
 							new ExtensionAttribute("RequestObject", request),
 							new ExtensionAttribute("SetRequestId", request.RequestID),
 							new ExtensionAttribute("BeforeInvoke", methodInput.Files));
-				return methodInvoker;
 			} else {
 				throw new GNotImplementedException(24700201, 24700119);
 			}
@@ -136,11 +134,10 @@ namespace Telvovio.Aib.Server {
 				Stream inputStream = adapter.GetInputStream();
 				var result = new GStreamedFileProcessor(applicationHolder.ApplicationName, request.RequestID).ParseStream(inputStream);
 
-				var converted = new InvokeMethodInput2(
+				return new InvokeMethodInput2(
 					protocol: result.Protocol,
 					files: result.FormData,
 					streamNames: result.StreamNames);
-				return converted;
 			} else {
 				throw new NotSupportedException($"Unhandled AIB-protocol: {Protocol}");
 			}

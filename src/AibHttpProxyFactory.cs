@@ -50,9 +50,8 @@ public sealed class AibHttpProxyFactory : IGHttpProxyFactory
                 Vault.WhenPasswordSecretExists("SystemProxyPassword",
                     systemProxyPassword =>
                     {
-                        var creds = new System.Net.NetworkCredential(Config.SystemProxyUserName,
+                        proxy.Credentials = new System.Net.NetworkCredential(Config.SystemProxyUserName,
                             systemProxyPassword.Secret);
-                        proxy.Credentials = creds;
                     });
                 break;
 

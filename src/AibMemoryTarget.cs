@@ -18,8 +18,7 @@ namespace Telvovio.Aib.Server
     {
         protected override string FormatMessage(LogEventInfo logEvent)
         {
-            var renderedMessage = Layout.Render(logEvent);
-            return renderedMessage;
+            return Layout.Render(logEvent);
         }
 
         public static string FormatAibException(System.Exception exc, IAibCallContext callContext)
@@ -46,9 +45,8 @@ namespace Telvovio.Aib.Server
                 var aibMemoryTarget = new AibMemoryTarget();
                 aibMemoryTarget.Layout =
                     @"[${scopeproperty:item=request_nr}] ${longdate}|${level}|${threadid}|${logger}|${message}|${onexception:EXCEPTION OCCURRED\:${exception:format=type,message,method:maxInnerExceptionLevel=5:innerFormat=shortType,message,method}}";
-                var target = aibMemoryTarget;
-                factory.Configuration.AddTarget("MemoryTarget", target);
-                factory.Configuration.LoggingRules.Add(new LoggingRule("*", LogLevel.Info, target));
+                factory.Configuration.AddTarget("MemoryTarget", aibMemoryTarget);
+                factory.Configuration.LoggingRules.Add(new LoggingRule("*", LogLevel.Info, aibMemoryTarget));
             }
         }
     }

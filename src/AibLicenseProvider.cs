@@ -87,7 +87,8 @@ namespace Telvovio.Aib.Server
             var licensePaths = FindPdfCertificates(tenant);
             var fileContents = licensePaths.Select(licencePath =>
                 GLicencniBalik.ReadContent(licencePath));
-            return fileContents.Select(content => GLicencniBalik.ReadObject(content));
+            var otevreneBaliky = fileContents.Select(content => GLicencniBalik.ReadObject(content));
+            return otevreneBaliky;
         }
 
         private GLicencniBalikPolozkaDto GetLicenseCertificate(IGTenant tenant,
@@ -152,11 +153,12 @@ namespace Telvovio.Aib.Server
                 // Only top-level .pdf files whose names start with "Licencni_certifikat_" qualify.
                 // When there are several, the first in enumeration order is taken, and that order
                 // is not guaranteed to be sorted.
-                return di
+                var pdfFile = di
                     .EnumerateFiles("*.pdf", SearchOption.TopDirectoryOnly)
                     .Where(f => f.Name.StartsWith("Licencni_certifikat_"))
                     .Select(fi => fi.FullName)
                     .FirstOrDefault();
+                return pdfFile;
             }
 
             return null;

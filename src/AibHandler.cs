@@ -33,7 +33,7 @@ namespace Telvovio.Aib.Server {
 			if (IsAllowed(AibContext)) {
 				InvokeMethodOutput methodOutput = HandleAppServerRequest(adapter, request);
 				if (methodOutput == null) {
-					GLogManager.SIEM.Fatal($"AIB error-no-response (licence, wrong package,...)");
+					GLogManager.SIEM.Fatal("AIB error-no-response (licence, wrong package,...)");
 					AibContext.Fail();
 				} else if (methodOutput.ExceptionText != null) {
 					AibContext.Fail();
@@ -158,8 +158,8 @@ namespace Telvovio.Aib.Server {
 				AdapterOption.Header("x-telvovio-id", request.RequestID),
 				AdapterOption.Header("x-telvovio-error", ((int)aibError).ToString()),
 				AdapterOption.Option("ResponseStatusCode", (int)responseStatusCode),
-				AdapterOption.Option("TrySkipIisCustomErrors", (int)responseStatusCode == 500),
-				AdapterOption.Option("ClearError", (int)responseStatusCode == 500)
+				AdapterOption.Option("TrySkipIisCustomErrors", responseStatusCode == ResponseStatusCodes.InternalServerError),
+				AdapterOption.Option("ClearError", responseStatusCode == ResponseStatusCodes.InternalServerError)
 				);
 		}
 	}

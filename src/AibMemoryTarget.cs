@@ -21,7 +21,7 @@ namespace Telvovio.Aib.Server
             return Layout.Render(logEvent);
         }
 
-        public static string FormatAibException(System.Exception exc, IAibCallContext callContext)
+        public static string FormatAibException(Exception exc, IAibCallContext callContext)
         {
             // Produces "<timestamp> Error <request id> [<module>.<method>] <exception text>", with
             // the timestamp in local time and four fractional-second digits.

@@ -84,10 +84,10 @@ namespace Telvovio.Aib.Server
         {
             object[] ps = new object[]
             {
-                            JsonConvert.DeserializeObject(request.inargs[0] as string, MethodInfo.GetParameters()[0].ParameterType, GAibJsonSettings.AibJsonSettings)
+                JsonConvert.DeserializeObject(request.inargs[0] as string, MethodInfo.GetParameters()[0].ParameterType, GAibJsonSettings.AibJsonSettings)
             };
 
-            (ps[0]).Wrap().Streams = InputStreams;
+            ps[0].Wrap().Streams = InputStreams;
 
             CopyCredentials(request);
 

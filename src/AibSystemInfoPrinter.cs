@@ -114,8 +114,8 @@ namespace Telvovio.Aib.Server
             // Reads the file version of the assembly that defines System.Object, which is the core
             // library. When that attribute is absent, Environment.Version is used instead.
             var assembly = typeof(object).GetTypeInfo().Assembly;
-            var attribute = assembly?.GetCustomAttribute(typeof(System.Reflection.AssemblyFileVersionAttribute));
-            if (attribute is System.Reflection.AssemblyFileVersionAttribute fileVersionAttribute)
+            var attribute = assembly?.GetCustomAttribute(typeof(AssemblyFileVersionAttribute));
+            if (attribute is AssemblyFileVersionAttribute fileVersionAttribute)
             {
                 return fileVersionAttribute.Version;
             }

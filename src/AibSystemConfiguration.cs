@@ -18,7 +18,7 @@ namespace Telvovio.Aib.Server
 
         public static string GetArchivePathRoot()
         {
-            if(NLog.ScopeContext.TryGetProperty("resolved_tenant", out object tenant) && !string.IsNullOrEmpty(tenant as string))
+            if(ScopeContext.TryGetProperty("resolved_tenant", out object tenant) && !string.IsNullOrEmpty(tenant as string))
             {
                 return Path.Combine(AibConfig.LogFolder, tenant as string);
             }
